@@ -516,13 +516,15 @@ namespace TellaVik
                             else
                             {
                                 Console.WriteLine("Receive Failed");
+                                throw new SocketException((int)SocketError.ConnectionReset);
                             }
                         }
                     }
                     catch(Exception)
                     {
                         Console.WriteLine("Service Stopped - Receive failed");
-                        // Any exception in the receive path is treated as the service having
+                        // Any exception in the receive path, and a receive of zero bytes (the
+                        // service closed the connection), is treated as the service having
                         // stopped. The socket is closed, readiness is dropped, and
                         // isServiceStopped is reported. The thread then blocks in
                         // ReConnectToService while still holding syncLock, so exported calls wait

@@ -1,0 +1,221 @@
+using PresenceService;
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using TellaVik;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Drives TellaVik.Source against the presence service stand-in run in-process. Source is
+    /// static and port 2007 is fixed, so these tests run one at a time (one test class).
+    /// </summary>
+    public class SourceTests : IDisposable
+    {
+        private readonly PresenceServer server = new PresenceServer();
+        private bool serverRunning;
+        private ASI_APP_DLL_CALLBACK callbacks = new ASI_APP_DLL_CALLBACK();
+        private readonly ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_EVENT_TYPE, ASI_PAYLOAD_TYPE>> events = new ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_EVENT_TYPE, ASI_PAYLOAD_TYPE>>();
+        private readonly ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_ERROR_STATE>> errors = new ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_ERROR_STATE>>();
+        private readonly ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_RESPONSE_TYPE>> successes = new ConcurrentQueue<Tuple<ASI_FEATURE_TYPE, ASI_RESPONSE_TYPE>>();
+
+        public SourceTests()
+        {
+            callbacks.onEvent = (feature, evt, payload) => { events.Enqueue(Tuple.Create(feature, evt, payload)); return true; };
+            callbacks.onError = (feature, error) => { errors.Enqueue(Tuple.Create(feature, error)); return true; };
+            callbacks.onSuccess = (feature, response) => { successes.Enqueue(Tuple.Create(feature, response)); return true; };
+        }
+
+        public void Dispose()
+        {
+            // A stopped service would keep the receive thread reconnecting, holding the lock that
+            // deinit needs.
+            StartService();
+            Source.LANLETRADeInitServiceInterface();
+            StopService();
+        }
+
+        private void StartService()
+        {
+            if (!serverRunning)
+            {
+                server.Start();
+                serverRunning = true;
+            }
+        }
+
+        private void StopService()
+        {
+            if (serverRunning)
+            {
+                server.Stop();
+                serverRunning = false;
+            }
+        }
+
+        private void Init()
+        {
+            StartService();
+            Assert.True(Source.LANLETRAInitServiceInterface(ref callbacks));
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        private static void Clear<T>(ConcurrentQueue<T> queue)
+        {
+            T item;
+            while (queue.TryDequeue(out item))
+            {
+            }
+        }
+
+        [Fact]
+        public void InitReadsTheServiceStateAndFailsWithoutService()
+        {
+            Assert.False(Source.LANLETRAInitServiceInterface(ref callbacks));
+            Assert.Contains(errors, e => e.Item2.isServiceUnavailable);
+
+            Init();
+            int dim;
+            Assert.True(Source.LANLETRAGetDimInterval(out dim));
+            Assert.Equal((int)server.State.uiDimTime, dim);
+        }
+
+        [Fact]
+        public void DeinitSucceedsAndExportsThenFailAsNotReady()
+        {
+            Init();
+            Assert.True(Source.LANLETRADeInitServiceInterface());
+
+            Assert.False(Source.LANLETRAEnableWAL());
+            Assert.Contains(errors, e => e.Item2.isSetOptionError && e.Item1.isFTLock);
+            int dim;
+            Assert.False(Source.LANLETRAGetDimInterval(out dim));
+            Assert.Contains(errors, e => e.Item2.isGetOptionsError && e.Item1.isFTLock);
+        }
+
+        private delegate bool Getter(out bool value);
+
+        private void AssertReachesService(Func<bool> export, bool enabled, ASI_FEATURE_TYPE feature,
+            Func<ASI_APP_SERVICE_PARAM, bool> field, Getter getter)
+        {
+            Clear(successes);
+            Assert.True(export());
+            Tuple<ASI_FEATURE_TYPE, ASI_RESPONSE_TYPE> success = Assert.Single(successes);
+            Assert.Equal(feature, success.Item1);
+            Assert.Equal(new ASI_RESPONSE_TYPE { isEnableSuccess = enabled, isDisableSuccess = !enabled }, success.Item2);
+            WaitFor(() => field(server.State) == enabled);
+            bool value;
+            Assert.True(getter == null || getter(out value) && value == enabled);
+        }
+
+        [Fact]
+        public void EnableAndDisableReachTheServiceWithTheirFeatureTag()
+        {
+            Init();
+            ASI_FEATURE_TYPE none = new ASI_FEATURE_TYPE();
+            ASI_FEATURE_TYPE lockTag = new ASI_FEATURE_TYPE { isFTLock = true };
+            ASI_FEATURE_TYPE wakeTag = new ASI_FEATURE_TYPE { isFTWake = true };
+            AssertReachesService(Source.LANLETRAEnablePresenceAware, true, none, s => s.isPresenceAwareEnabled, null);
+            AssertReachesService(Source.LANLETRADisablePresenceAware, false, none, s => s.isPresenceAwareEnabled, null);
+            AssertReachesService(Source.LANLETRAEnableWAL, true, lockTag, s => s.isWALEnabled, Source.LANLETRAGetWALEnabled);
+            AssertReachesService(Source.LANLETRADisableWAL, false, lockTag, s => s.isWALEnabled, Source.LANLETRAGetWALEnabled);
+            AssertReachesService(Source.LANLETRAEnableWOA, true, wakeTag, s => s.isWOAEnabled, Source.LANLETRAGetWOAEnabled);
+            AssertReachesService(Source.LANLETRADisableWOA, false, wakeTag, s => s.isWOAEnabled, Source.LANLETRAGetWOAEnabled);
+            foreach (bool on in new[] { true, false })
+            {
+                AssertReachesService(() => Source.LANLETRASetEnableLockWithExternalMonitor(on), on, lockTag,
+                    s => s.isWALWithExtMonitorEnabled, Source.LANLETRAGetEnableLockWithExternalMonitor);
+                AssertReachesService(() => Source.LANLETRASetEnableWakeWithExternalMonitor(on), on, wakeTag,
+                    s => s.isWOAWithExtMonitorEnabled, Source.LANLETRAGetEnableWakeWithExternalMonitor);
+            }
+        }
+
+        [Fact]
+        public void IntervalsAreClampedOnTheWireAndInTheGetters()
+        {
+            Init();
+            int dim, lockAfterDim;
+            Assert.True(Source.LANLETRASetDimInterval(3));
+            Assert.True(Source.LANLETRASetLockAfterDimInterval(60));
+            WaitFor(() => server.State.uiDimTime == 5 && server.State.uiLockAfterDimTime == 55);
+            Assert.True(Source.LANLETRAGetDimInterval(out dim));
+            Assert.True(Source.LANLETRAGetLockAfterDimInterval(out lockAfterDim));
+            Assert.Equal(5, dim);
+            Assert.Equal(55, lockAfterDim);
+
+            Assert.True(Source.LANLETRASetDimInterval(20));
+            WaitFor(() => server.State.uiDimTime == 20);
+            Assert.True(Source.LANLETRAGetDimInterval(out dim));
+            Assert.Equal(20, dim);
+        }
+
+        private void AssertEvent(string reading, uint value, ASI_EVENT_TYPE expected, Func<ASI_PAYLOAD_TYPE, bool> payload)
+        {
+            Clear(events);
+            server.Set(reading, value);
+            WaitFor(() => !events.IsEmpty);
+            Tuple<ASI_FEATURE_TYPE, ASI_EVENT_TYPE, ASI_PAYLOAD_TYPE> evt = events.First();
+            Assert.Equal(expected, evt.Item2);
+            Assert.True(payload(evt.Item3));
+        }
+
+        [Fact]
+        public void EachChangeRaisesItsOwnEventAndSensorDataReturnsIt()
+        {
+            Init();
+            AssertEvent("distance", 80, new ASI_EVENT_TYPE { isETPrxDistance = true }, p => p.uiDistance == 80);
+            AssertEvent("detected", 0, new ASI_EVENT_TYPE { isETPrxDistance = true }, p => !p.isDetected);
+            AssertEvent("locked", 1, new ASI_EVENT_TYPE { isETWAL = true }, p => p.isSystemLocked);
+            AssertEvent("waked", 1, new ASI_EVENT_TYPE { isETWOA = true }, p => p.isSystemWaked);
+            AssertEvent("monitors", 2, new ASI_EVENT_TYPE { isETExternalMonitor = true }, p => p.uiNoOfExtMonitor == 2);
+
+            Clear(successes);
+            ASI_PAYLOAD_TYPE sensor;
+            Assert.True(Source.LANLETRAGetSensorData(new ASI_GSD_INP_PARAM { isExternal = true }, out sensor));
+            Assert.Equal(new ASI_PAYLOAD_TYPE { uiDistance = 80, uiNoOfExtMonitor = 2, isSystemLocked = true, isSystemWaked = true }, sensor);
+            Assert.Contains(successes, s => s.Item2.isGetSuccess);
+        }
+
+        [Fact]
+        public void ServiceErrorCode2ReportsSensorConnectionErrorAndKeepsTheCache()
+        {
+            Init();
+            server.Set("error", 2);
+            server.Set("distance", 90);
+            Clear(errors);
+            Clear(events);
+            WaitFor(() => errors.Count(e => e.Item2.isSensorConnectionError) >= 3);
+            ASI_PAYLOAD_TYPE sensor;
+            Assert.True(Source.LANLETRAGetSensorData(new ASI_GSD_INP_PARAM { isExternal = true }, out sensor));
+            Assert.Equal(60u, sensor.uiDistance);
+            Assert.Empty(events);
+
+            server.Set("error", 0);
+            WaitFor(() => events.Any(e => e.Item2.isETPrxDistance && e.Item3.uiDistance == 90));
+        }
+
+        [Fact]
+        public void ServiceStoppingIsReportedAndRecoveryRestoresTheExports()
+        {
+            Init();
+            StopService();
+            WaitFor(() => errors.Any(e => e.Item2.isServiceStopped));
+            StartService();
+            WaitFor(() => events.Any(e => e.Item2.isETServiceRecovered));
+            Assert.True(Source.LANLETRAEnableWAL());
+            WaitFor(() => server.State.isWALEnabled);
+        }
+    }
+}
