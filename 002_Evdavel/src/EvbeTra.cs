@@ -184,9 +184,13 @@ namespace Evdavel
                 // and byte 2 the service's PIPE_ERROR code. In message read mode a longer reply
                 // would not fit in this single read.
                 Int32 no_of_bytes_read = pipe.Read(output, 0, output.Length);
-                // This throws if the service wrote nothing, because output[2] is still read when
-                // zero bytes arrive; the catch then reports a communication failure. A 2-byte
-                // reply leaves output[2] at 0, so it is treated as OK.
+                // Zero bytes means the service closed the pipe without replying: that throws, and
+                // the catch then reports a communication failure. A 2-byte reply leaves output[2]
+                // at 0, so it is treated as OK.
+                if (no_of_bytes_read == 0)
+                {
+                    throw new System.IO.IOException("The service closed the pipe without replying");
+                }
                 pipe_error = output[2];
                 return no_of_bytes_read;
             }
