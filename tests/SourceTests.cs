@@ -1,9 +1,7 @@
 using PresenceService;
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using TellaVik;
 using Xunit;
 
@@ -62,24 +60,6 @@ namespace Tests
             Assert.True(Source.LANLETRAInitServiceInterface(ref callbacks));
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "timed out");
-                Thread.Sleep(20);
-            }
-        }
-
-        private static void Clear<T>(ConcurrentQueue<T> queue)
-        {
-            T item;
-            while (queue.TryDequeue(out item))
-            {
-            }
-        }
-
         [Fact]
         public void InitReadsTheServiceStateAndFailsWithoutService()
         {
@@ -110,12 +90,12 @@ namespace Tests
         private void AssertReachesService(Func<bool> export, bool enabled, ASI_FEATURE_TYPE feature,
             Func<ASI_APP_SERVICE_PARAM, bool> field, Getter getter)
         {
-            Clear(successes);
+            Wait.Clear(successes);
             Assert.True(export());
             Tuple<ASI_FEATURE_TYPE, ASI_RESPONSE_TYPE> success = Assert.Single(successes);
             Assert.Equal(feature, success.Item1);
             Assert.Equal(new ASI_RESPONSE_TYPE { isEnableSuccess = enabled, isDisableSuccess = !enabled }, success.Item2);
-            WaitFor(() => field(server.State) == enabled);
+            Wait.Until(() => field(server.State) == enabled);
             bool value;
             Assert.True(getter == null || getter(out value) && value == enabled);
         }
@@ -149,23 +129,23 @@ namespace Tests
             int dim, lockAfterDim;
             Assert.True(Source.LANLETRASetDimInterval(3));
             Assert.True(Source.LANLETRASetLockAfterDimInterval(60));
-            WaitFor(() => server.State.uiDimTime == 5 && server.State.uiLockAfterDimTime == 55);
+            Wait.Until(() => server.State.uiDimTime == 5 && server.State.uiLockAfterDimTime == 55);
             Assert.True(Source.LANLETRAGetDimInterval(out dim));
             Assert.True(Source.LANLETRAGetLockAfterDimInterval(out lockAfterDim));
             Assert.Equal(5, dim);
             Assert.Equal(55, lockAfterDim);
 
             Assert.True(Source.LANLETRASetDimInterval(20));
-            WaitFor(() => server.State.uiDimTime == 20);
+            Wait.Until(() => server.State.uiDimTime == 20);
             Assert.True(Source.LANLETRAGetDimInterval(out dim));
             Assert.Equal(20, dim);
         }
 
         private void AssertEvent(string reading, uint value, ASI_EVENT_TYPE expected, Func<ASI_PAYLOAD_TYPE, bool> payload)
         {
-            Clear(events);
+            Wait.Clear(events);
             server.Set(reading, value);
-            WaitFor(() => !events.IsEmpty);
+            Wait.Until(() => !events.IsEmpty);
             Tuple<ASI_FEATURE_TYPE, ASI_EVENT_TYPE, ASI_PAYLOAD_TYPE> evt = events.First();
             Assert.Equal(expected, evt.Item2);
             Assert.True(payload(evt.Item3));
@@ -181,7 +161,7 @@ namespace Tests
             AssertEvent("waked", 1, new ASI_EVENT_TYPE { isETWOA = true }, p => p.isSystemWaked);
             AssertEvent("monitors", 2, new ASI_EVENT_TYPE { isETExternalMonitor = true }, p => p.uiNoOfExtMonitor == 2);
 
-            Clear(successes);
+            Wait.Clear(successes);
             ASI_PAYLOAD_TYPE sensor;
             Assert.True(Source.LANLETRAGetSensorData(new ASI_GSD_INP_PARAM { isExternal = true }, out sensor));
             Assert.Equal(new ASI_PAYLOAD_TYPE { uiDistance = 80, uiNoOfExtMonitor = 2, isSystemLocked = true, isSystemWaked = true }, sensor);
@@ -194,16 +174,16 @@ namespace Tests
             Init();
             server.Set("error", 2);
             server.Set("distance", 90);
-            Clear(errors);
-            Clear(events);
-            WaitFor(() => errors.Count(e => e.Item2.isSensorConnectionError) >= 3);
+            Wait.Clear(errors);
+            Wait.Clear(events);
+            Wait.Until(() => errors.Count(e => e.Item2.isSensorConnectionError) >= 3);
             ASI_PAYLOAD_TYPE sensor;
             Assert.True(Source.LANLETRAGetSensorData(new ASI_GSD_INP_PARAM { isExternal = true }, out sensor));
             Assert.Equal(60u, sensor.uiDistance);
             Assert.Empty(events);
 
             server.Set("error", 0);
-            WaitFor(() => events.Any(e => e.Item2.isETPrxDistance && e.Item3.uiDistance == 90));
+            Wait.Until(() => events.Any(e => e.Item2.isETPrxDistance && e.Item3.uiDistance == 90));
         }
 
         [Fact]
@@ -211,11 +191,11 @@ namespace Tests
         {
             Init();
             StopService();
-            WaitFor(() => errors.Any(e => e.Item2.isServiceStopped));
+            Wait.Until(() => errors.Any(e => e.Item2.isServiceStopped));
             StartService();
-            WaitFor(() => events.Any(e => e.Item2.isETServiceRecovered));
+            Wait.Until(() => events.Any(e => e.Item2.isETServiceRecovered));
             Assert.True(Source.LANLETRAEnableWAL());
-            WaitFor(() => server.State.isWALEnabled);
+            Wait.Until(() => server.State.isWALEnabled);
         }
     }
 }
