@@ -88,13 +88,13 @@ namespace Tests
         }
 
         [Fact]
-        public void IntervalsAreClampedAndReadBack()
+        public async Task IntervalsAreClampedAndReadBack()
         {
             Connect();
             client.SetPreDimInterval(3);
-            Assert.Equal(5, client.GetPreDimInterval().Result);
+            Assert.Equal(5, await client.GetPreDimInterval());
             client.SetTimeToLockAfterDimInterval(90);
-            Assert.Equal(55, client.GetTimeToLockAfterDimInterval().Result);
+            Assert.Equal(55, await client.GetTimeToLockAfterDimInterval());
             Assert.Equal(new[]
             {
                 Tuple.Create(EvbeTra.Setting.PreDimInterval, (object)5), Tuple.Create(EvbeTra.Setting.PreDimInterval, (object)5),
@@ -127,7 +127,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReplyOfZeroBytesIsCommunicationFailure()
+        public async Task ReplyOfZeroBytesIsCommunicationFailure()
         {
             using (NamedPipeServerStream pipe = new NamedPipeServerStream("EvdavelService", PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
             {
@@ -139,7 +139,7 @@ namespace Tests
                 });
                 Assert.True(client.Connect());
                 client.Enable();
-                service.Wait();
+                await service;
             }
             Tuple<EvbeTra.Setting, EvbeTra.Error> error = Assert.Single(errors);
             Assert.Equal(EvbeTra.Setting.Enabled, error.Item1);
