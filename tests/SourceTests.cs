@@ -2,6 +2,10 @@ using PresenceService;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using TellaVik;
 using Xunit;
 
@@ -184,6 +188,45 @@ namespace Tests
 
             server.Set("error", 0);
             Wait.Until(() => events.Any(e => e.Item2.isETPrxDistance && e.Item3.uiDistance == 90));
+        }
+
+        private static void SendInTwoSegments(Socket service, byte[] block)
+        {
+            service.Send(block, 0, 12, SocketFlags.None);
+            Thread.Sleep(300);
+            service.Send(block, 12, block.Length - 12, SocketFlags.None);
+        }
+
+        [Fact]
+        public async Task BlocksInTwoSegmentsAreTakenWholeAndExportsDoNotWaitForTheNextBlock()
+        {
+            // A service that sends each block in two segments, and nothing in between.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 2007);
+            listener.Start();
+            try
+            {
+                Task<bool> init = Task.Run(() => Source.LANLETRAInitServiceInterface(ref callbacks));
+                using (Socket service = listener.AcceptSocket())
+                {
+                    byte[] block = new byte[52];
+                    block[12] = 30; // uiDimTime
+                    block[32] = 80; // uiDistance
+                    SendInTwoSegments(service, block);
+                    Assert.True(await init);
+                    Task<int> dim = Task.Run(() => { int value; Source.LANLETRAGetDimInterval(out value); return value; });
+                    Assert.True(await Task.WhenAny(dim, Task.Delay(TimeSpan.FromSeconds(5))) == dim, "the getter waited for a block");
+                    Assert.Equal(30, await dim);
+
+                    block[32] = 90;
+                    SendInTwoSegments(service, block);
+                    Wait.Until(() => !events.IsEmpty);
+                    Assert.Equal(90u, events.First().Item3.uiDistance);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -184,11 +184,14 @@ namespace TellaVik
                         byte[] buff = new byte[structSize];
 
 
-                        // One Receive call of up to one struct size. Any positive byte count is
-                        // accepted. Bytes not filled stay zero in buff and are copied into the
-                        // struct as zero.
+                        // TCP may deliver the block in several segments, so it is received until
+                        // it is whole. A connection closed before that fails the initial read.
                         int size = sock.Receive(buff, structSize, SocketFlags.None);
-                        if (size > 0)
+                        for (int got = size; got > 0 && size < structSize; size += got)
+                        {
+                            got = sock.Receive(buff, size, structSize - size, SocketFlags.None);
+                        }
+                        if (size == structSize)
                         {
                             PrintDebugLog("Initial Receive Succesful");
                             Console.WriteLine("bytes received are : " + size.ToString());
@@ -367,8 +370,16 @@ namespace TellaVik
 
             while (true)
             {
-                // The lock is held across the blocking Receive. Exported calls that take syncLock
-                // therefore wait until the current packet arrives or the receive fails.
+                // The next block is awaited without the lock, so exported calls are not held up
+                // while the service sends nothing. A failure here shows again in the Receive
+                // below, which handles it.
+                try
+                {
+                    sock.Poll(-1, SelectMode.SelectRead);
+                }
+                catch (Exception)
+                {
+                }
                 lock (syncLock)
                 {
                     try
@@ -382,8 +393,13 @@ namespace TellaVik
 
                             byte[] buff = new byte[structSize];
 
+                            // As in GetInitialData, the block is received until it is whole.
                             int size = sock.Receive(buff, structSize, SocketFlags.None);
-                            if (size > 0)
+                            for (int got = size; got > 0 && size < structSize; size += got)
+                            {
+                                got = sock.Receive(buff, size, structSize - size, SocketFlags.None);
+                            }
+                            if (size == structSize)
                             {
                                 PrintDebugLog("Received Succesfully");
                                 Console.WriteLine("bytes received are : " + size.ToString());
@@ -523,8 +539,8 @@ namespace TellaVik
                     catch(Exception)
                     {
                         Console.WriteLine("Service Stopped - Receive failed");
-                        // Any exception in the receive path, and a receive of zero bytes (the
-                        // service closed the connection), is treated as the service having
+                        // Any exception in the receive path, and a connection the service closed
+                        // before a whole block arrived, is treated as the service having
                         // stopped. The socket is closed, readiness is dropped, and
                         // isServiceStopped is reported. The thread then blocks in
                         // ReConnectToService while still holding syncLock, so exported calls wait
