@@ -100,6 +100,7 @@ namespace TellaVik
                 catch(Exception e)
                 {
                     Console.WriteLine("Unexpected exception in connecting: {0}", e.ToString());
+                    sock.Close();
                     errorType.isServiceUnavailable = true;
                     stCallBack.onError(featureType, errorType);
                     return false;
@@ -591,6 +592,7 @@ namespace TellaVik
 
                 else
                 {
+                    sock.Close();
                     return false;
                 }
             }
