@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -151,12 +152,19 @@ namespace Tests
         public void RunningStateFollowsTheService()
         {
             ConcurrentQueue<bool> states = new ConcurrentQueue<bool>();
-            client.OnRunningStateChange = running => states.Enqueue(running);
+            bool background = true;
+            client.OnRunningStateChange = running =>
+            {
+                background &= Thread.CurrentThread.IsBackground;
+                states.Enqueue(running);
+            };
             StartService();
             Wait.Until(() => states.Contains(true));
             Wait.Clear(states);
             StopService();
             Wait.Until(() => states.Contains(false));
+            // The watchdog's thread must not keep the host process alive.
+            Assert.True(background);
         }
     }
 }

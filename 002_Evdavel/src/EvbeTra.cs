@@ -574,6 +574,9 @@ namespace Evdavel
 
                 ThreadStart threadStart = WatchdogThread;
                 _thread = new Thread(threadStart);
+                // A background thread does not keep the host process alive when the client is
+                // never closed.
+                _thread.IsBackground = true;
                 _thread.Start();
             }
         }
