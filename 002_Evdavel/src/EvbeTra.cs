@@ -90,7 +90,9 @@ namespace Evdavel
             {
 
                 // Only connects to the local machine ("."). Message read mode is set after
-                // connecting because ReadMode requires a connected pipe.
+                // connecting because ReadMode requires a connected pipe. A pipe from an earlier
+                // connection is closed first, so its handle is not left open.
+                pipe?.Close();
                 pipe = new NamedPipeClientStream(".", "EvdavelService",
                                                  PipeDirection.InOut, PipeOptions.None);
                 pipe.Connect(pipe_timeout);
