@@ -51,7 +51,7 @@ namespace TellaVik
         /// </summary>
         public static UInt32 uiFlag = 0;
 
-        public static Thread thread1;
+        public static Thread receiveThread;
         /// <summary>
         /// Export calls refuse to work while this is false. It becomes true after a successful init
         /// and after each reconnect, and false on receive failure or deinit.
@@ -87,7 +87,7 @@ namespace TellaVik
             try
             {
                 sock = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                localEndPoint = new IPEndPoint(addr, 2007);
+                localEndPoint = new IPEndPoint(addr, port);
 
                 try
                 {
@@ -125,7 +125,7 @@ namespace TellaVik
             try
             {
                 sock = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                localEndPoint = new IPEndPoint(addr, 2007);
+                localEndPoint = new IPEndPoint(addr, port);
 
                 while (true)
                 {
@@ -326,13 +326,9 @@ namespace TellaVik
                         // layout that GetInitialData receives.
                         Buffer.MemoryCopy(&stSend, bp, structSize, structSize);
 
-                        byte[] sendBuff = new byte[structSize];
-                        for (int i = 0; i < structSize; i++)
-                            sendBuff[i] = bp[i];
-
                         // Any positive byte count counts as success, even if fewer than structSize
                         // bytes were written.
-                        int size = sock.Send(sendBuff, structSize, SocketFlags.None);
+                        int size = sock.Send(buff, structSize, SocketFlags.None);
                         if (size > 0)
                         {
                             Console.WriteLine("successfully Sent bytes : " + size.ToString());
@@ -432,10 +428,11 @@ namespace TellaVik
 
                                 }
 
-                                // Service error code 2 is reported as a sensor connection error.
-                                // The packet is then dropped before the cache is updated, so the
-                                // next packet is compared against the last good state.
-                                if(stCurrent.uiSvcErrorCodes == 2)
+                                // A proximity-unavailable code from the service is reported as a
+                                // sensor connection error. The packet is then dropped before the
+                                // cache is updated, so the next packet is compared against the
+                                // last good state.
+                                if(stCurrent.uiSvcErrorCodes == (uint)ASI_SERVICE_ERROR_CODES.ERROR_PROXIMITY_UNAVAILABLE)
                                 {
                                     errorType.isSensorConnectionError = true;
                                     stCallBack.onError(featureType, errorType);
@@ -582,10 +579,10 @@ namespace TellaVik
                 if(GetInitialData() == true)
                 {
                     PrintDebugLog("Initial read success from service to dll\n");
-                    thread1 = new Thread(ReceiveDataFromService);
+                    receiveThread = new Thread(ReceiveDataFromService);
                     // A background thread does not keep the host process alive at exit.
-                    thread1.IsBackground = true;
-                    thread1.Start();
+                    receiveThread.IsBackground = true;
+                    receiveThread.Start();
                     isReady = true;
                     return true;
                 }
@@ -613,7 +610,7 @@ namespace TellaVik
             bool return_result = false;
             try
             {
-                thread1.Abort();
+                receiveThread.Abort();
                 sock.Close();
                 isReady = false;
                 return_result = true;
