@@ -173,10 +173,10 @@ namespace Tests
         }
 
         [Fact]
-        public void ServiceErrorCode2ReportsSensorConnectionErrorAndKeepsTheCache()
+        public void ProximityUnavailableReportsSensorConnectionErrorAndKeepsTheCache()
         {
             Init();
-            server.Set("error", 2);
+            server.Set("error", (uint)ASI_SERVICE_ERROR_CODES.ERROR_PROXIMITY_UNAVAILABLE);
             server.Set("distance", 90);
             Wait.Clear(errors);
             Wait.Clear(events);
@@ -201,7 +201,7 @@ namespace Tests
         public async Task BlocksInTwoSegmentsAreTakenWholeAndExportsDoNotWaitForTheNextBlock()
         {
             // A service that sends each block in two segments, and nothing in between.
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 2007);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Source.port);
             listener.Start();
             try
             {

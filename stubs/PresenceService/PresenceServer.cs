@@ -44,7 +44,7 @@ namespace PresenceService
 
         public void Start()
         {
-            listener = new TcpListener(IPAddress.Loopback, 2007);
+            listener = new TcpListener(IPAddress.Loopback, Source.port);
             listener.Start();
             running = true;
             thread = new Thread(Serve);
