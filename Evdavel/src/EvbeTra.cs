@@ -214,7 +214,7 @@ namespace Evdavel
         private Byte WritePipeSyncAndGetResponse(byte id, byte data)
         {
             byte[] buf_out = new byte[3];
-            byte[] buf_in = new byte[3];
+            byte[] buf_in;
             buf_out[0] = id;
             buf_out[1] = data;
             buf_out[2] = (byte)PIPE_ERROR.OK;
@@ -352,8 +352,7 @@ namespace Evdavel
             {
                 time_in_seconds = MAX_PRE_DIM_INTERVAL;
             }
-            byte t = (byte)time_in_seconds;
-            Byte res = WritePipeSyncAndGetResponse((byte)EVENT.HPD_PRE_DIM_INTERVAL, t);
+            Byte res = WritePipeSyncAndGetResponse((byte)EVENT.HPD_PRE_DIM_INTERVAL, (byte)time_in_seconds);
             HandleResultCallback(Setting.PreDimInterval, Convert.ToInt32(res),
                                  new Error(Error.ErrorType.SetOptionFailed, "Could not set Pre Dim Interval"));
         }
@@ -372,8 +371,7 @@ namespace Evdavel
             {
                 time_in_seconds = MAX_TIME_TO_LOCK_AFTER_DIM_INTERVAL;
             }
-            byte t = (byte)time_in_seconds;
-            Byte res = WritePipeSyncAndGetResponse((byte)EVENT.HPD_TIME_TO_LOCK_AFTER_DIM_INTERVAL, t);
+            Byte res = WritePipeSyncAndGetResponse((byte)EVENT.HPD_TIME_TO_LOCK_AFTER_DIM_INTERVAL, (byte)time_in_seconds);
             HandleResultCallback(Setting.TimeToLockAfterDimInterval, Convert.ToInt32(res),
                                  new Error(Error.ErrorType.SetOptionFailed, "Could not set Time to Lock After Dim Interval"));
         }
@@ -574,8 +572,7 @@ namespace Evdavel
                 }
                 _running = true;
 
-                ThreadStart threadStart = WatchdogThread;
-                _thread = new Thread(threadStart);
+                _thread = new Thread(WatchdogThread);
                 // A background thread does not keep the host process alive when the client is
                 // never closed.
                 _thread.IsBackground = true;
