@@ -165,6 +165,20 @@ namespace TellaVik
         }
 
         /// <summary>
+        /// Receives until buff is full, because TCP may deliver a block in several segments.
+        /// Returns fewer bytes than buff holds when the service closes the connection first.
+        /// </summary>
+        static int ReceiveBlock(byte[] buff)
+        {
+            int size = sock.Receive(buff, buff.Length, SocketFlags.None);
+            for (int got = size; got > 0 && size < buff.Length; size += got)
+            {
+                got = sock.Receive(buff, size, buff.Length - size, SocketFlags.None);
+            }
+            return size;
+        }
+
+        /// <summary>
         /// Reads the first full state block the service sends after connecting and seeds
         /// stServiceData from it. This must run before the receive thread starts, because that
         /// thread compares every packet against this baseline.
@@ -185,13 +199,8 @@ namespace TellaVik
                         byte[] buff = new byte[structSize];
 
 
-                        // TCP may deliver the block in several segments, so it is received until
-                        // it is whole. A connection closed before that fails the initial read.
-                        int size = sock.Receive(buff, structSize, SocketFlags.None);
-                        for (int got = size; got > 0 && size < structSize; size += got)
-                        {
-                            got = sock.Receive(buff, size, structSize - size, SocketFlags.None);
-                        }
+                        // A connection closed before the block is whole fails the initial read.
+                        int size = ReceiveBlock(buff);
                         if (size == structSize)
                         {
                             PrintDebugLog("Initial Receive Succesful");
@@ -390,12 +399,7 @@ namespace TellaVik
 
                             byte[] buff = new byte[structSize];
 
-                            // As in GetInitialData, the block is received until it is whole.
-                            int size = sock.Receive(buff, structSize, SocketFlags.None);
-                            for (int got = size; got > 0 && size < structSize; size += got)
-                            {
-                                got = sock.Receive(buff, size, structSize - size, SocketFlags.None);
-                            }
+                            int size = ReceiveBlock(buff);
                             if (size == structSize)
                             {
                                 PrintDebugLog("Received Succesfully");
